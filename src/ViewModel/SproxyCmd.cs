@@ -1,0 +1,54 @@
+using System.Linq;
+
+namespace ZenmeVan.ViewModel
+{
+    /// <summary>
+    /// Numbers are what the client and server exchange, so inserting or reordering members shifts
+    /// every implicit value after it.
+    /// </summary>
+    public enum SproxyCmd
+    {
+        CLIENT_CMD_LOGIN = 1,
+        CLIENT_CMD_LOGIN_OK,
+        CLIENT_CMD_ALEADY_LOGGEDIN,
+        CLIENT_CMD_LOGIN_FAIL,
+        CLIENT_CMD_SESSION_START,
+        CLIENT_CMD_GETSTATICIPLIST,
+        CLIENT_CMD_GETDYNAMICIPLIST,
+        CLIENT_CMD_SETSTATICIPLIST,
+        CLIENT_CMD_SETDYNAMICIPLIST,
+        CLIENT_CMD_INVALIDCONN,
+        CLIENT_CMD_DYNAMIC_EXPIRE,
+        /// <summary>
+        /// Codes 12 and 13 are skipped.
+        /// </summary>
+        CLIENT_CMD_STATIC_REFRESH = 14,
+        CLIENT_CMD_DYNAMIC_REFRESH = 15,
+        /// <summary>
+        /// Continues from 15, so SERVER_KILL is 16 and SERVER_KILL_MSG is 29.
+        /// </summary>
+        CLIENT_CMD_SERVER_KILL,
+        CLIENT_CMD_SETSTATIC_END,
+        CLIENT_CMD_SETDYNAMIC_END,
+        CLIENT_CMD_STATIC_TRUNCATE,
+        CLIENT_CMD_DYNAMIC_TRUNCATE,
+        CLIENT_CMD_SOCKET_CHECK,
+        CLIENT_CMD_SOCKET_PING,
+        CLIENT_CMD_SOCKET_PONG,
+        CLIENT_CMD_DYNAMIC_KILL,
+        CLIENT_CMD_DEXPIRE_UPDATE,
+        CLIENT_CMD_GET_MEMO,
+        CLIENT_CMD_SET_MEMO,
+        CLIENT_CMD_SET_MEMO_LIST,
+        CLIENT_CMD_SERVER_KILL_MSG,
+
+        // Exceptional
+        CLIENT_CMD_DISCONNECTED = 50,   // disconnected from proxy server
+        /// <summary>
+        /// Becomes 51; FAIL_CONNECT is 52.
+        /// </summary>
+        CLIENT_CMD_TRY_CONNECT,
+        CLIENT_CMD_FAIL_CONNECT,
+    }
+
+}
