@@ -1,5 +1,4 @@
 using DotRas;
-using ZenmeVan.Model;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -7,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using Utils;
 
 namespace ZenmeVan.VPNTool
 {
@@ -27,33 +25,14 @@ namespace ZenmeVan.VPNTool
         {
             _password = "";
             status = 0;
-            Global.mainViewModel.IsVPNConnected = false;
-            IsVPNProcessing = true;
-            IsVPNDisconnecting = false;
-            VPNProcessingComment = "VPN 연결 대기중입니다.";
-            VPNUseTime = string.Format("{0:00}:{1:00}:{2:00}", 0, 0, 0);
-            VPNUploadTraffic = Global.HumanReadableTraffic(0);
-            VPNDownloadTraffic = Global.HumanReadableTraffic(0);
         }
 
         public override void init(string _method, string _conn_id, string _pass, string _server_ip, string _product_name, string _product_type, string _dynamic_product_key, int _is_multi, string _end_date)
         {
             _password = _pass;
-
-            Method = _method;
-            ConnId = _conn_id;
-            // Strips the "HostKey@" prefix so ActualConnId holds the bare id; the full ConnId is
-            // still what is sent as the dial user name.
-            ActualConnId = _conn_id.Replace(Global.HostKey + "@", "");
-            ServerIp = _server_ip;
-            ProductName = _product_name;
-            ProductType = _product_type;
-            DynamicProductKey = _dynamic_product_key;
-            IsMulti = _is_multi;
-            ExpireDate = _end_date;
             isReconn = false;
 
-            RegisterVPNHotKey();
+            base.init(_method, _conn_id, _pass, _server_ip, _product_name, _product_type, _dynamic_product_key, _is_multi, _end_date);
         }
 
         /// <summary>
@@ -154,10 +133,8 @@ namespace ZenmeVan.VPNTool
                     case RasConnectionState.PasswordExpired:
                         s = "클라이언트 암호가 만료되었습니다.";
                         break;
-                    // This text describes a paused custom-auth UI, not a finished connection, so
-                    // it also appears once a dial succeeds.
                     case RasConnectionState.Connected:
-                        s = "클라이언트가 사용자 정의 인증 사용자 인터페이스를 표시하려고 일시 중지되었습니다.";
+                        s = "클라이언트가 연결되었습니다.";
                         break;
                     case RasConnectionState.Disconnected:
                         s = "클라이언트가 연결을 해제했거나 연결 시도에 실패했습니다.";

@@ -258,8 +258,6 @@ namespace ZenmeVan.ViewModel
             }
 
             // Unknown result codes fall through here and continue with connection setup.
-            string method = Global.CONFIG["Option"]["VPN"].ToString();
-
             // Password comes from the server on each attempt; null or empty shows a retry alert
             // instead of connecting.
             string password = await Global.restApi.getPassword();
@@ -369,7 +367,7 @@ namespace ZenmeVan.ViewModel
                 Global.SaveConfig();
 
                 // Multi mode is passed as 1 or 0.
-                Global.vpn.init(method, conn_user_id, password, server_ip, ProductName, ProductType, DynamicProductKey, is_multi ? 1 : 0, EndDate);
+                Global.vpn.init(VPNMethod, conn_user_id, password, server_ip, ProductName, ProductType, DynamicProductKey, is_multi ? 1 : 0, EndDate);
                 Global.vpn.Conn();
 
             }

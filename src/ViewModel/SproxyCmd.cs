@@ -1,4 +1,6 @@
+using System.IO;
 using System.Linq;
+using System.Text;
 
 namespace ZenmeVan.ViewModel
 {
@@ -51,4 +53,34 @@ namespace ZenmeVan.ViewModel
         CLIENT_CMD_FAIL_CONNECT,
     }
 
+
+    /// <summary>
+    /// The control service's framing, for the VPN's Svpn session and the proxy session alike:
+    /// the command's number as a 32-bit integer, then its fields joined by tabs as one
+    /// length-prefixed UTF-8 string.
+    /// </summary>
+    public static class SproxyFrame
+    {
+        public static void Write(Stream stream, SproxyCmd cmd, params string[] fields)
+        {
+            lock (stream)
+            {
+                var writer = new BinaryWriter(stream, Encoding.UTF8, true);
+                writer.Write((int)cmd);
+                writer.Write(string.Join("\t", fields));
+                writer.Flush();
+            }
+        }
+
+        /// <summary>
+        /// Throws EndOfStreamException once the other side has closed.
+        /// </summary>
+        public static SproxyCmd Read(Stream stream, out string[] fields)
+        {
+            var reader = new BinaryReader(stream, Encoding.UTF8, true);
+            var cmd = (SproxyCmd)reader.ReadInt32();
+            fields = reader.ReadString().Split('\t');
+            return cmd;
+        }
+    }
 }

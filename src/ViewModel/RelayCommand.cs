@@ -1,0 +1,36 @@
+using System;
+using System.Windows.Input;
+
+namespace ZenmeVan.ViewModel
+{
+    /// <summary>
+    /// ICommand that passes the command parameter, cast to T, to its action and predicate.
+    /// </summary>
+    public class RelayCommand<T> : ICommand
+    {
+        private readonly Action<T> execute;
+        private readonly Predicate<T> canExecute;
+
+        public RelayCommand(Action<T> execute, Predicate<T> canExecute)
+        {
+            this.execute = execute;
+            this.canExecute = canExecute;
+        }
+
+        public event EventHandler CanExecuteChanged
+        {
+            add { CommandManager.RequerySuggested += value; }
+            remove { CommandManager.RequerySuggested -= value; }
+        }
+
+        public bool CanExecute(object parameter)
+        {
+            return canExecute == null || canExecute((T)parameter);
+        }
+
+        public void Execute(object parameter)
+        {
+            execute((T)parameter);
+        }
+    }
+}
