@@ -34,12 +34,12 @@ namespace MaterialDesignThemes.Wpf
             var overlay = new Border
             {
                 Background = new SolidColorBrush(Color.FromArgb(0x80, 0, 0, 0)),
-                Child = new ContentControl
+                Child = new Border
                 {
-                    Content = content,
                     Background = Brushes.White,
                     HorizontalAlignment = HorizontalAlignment.Center,
-                    VerticalAlignment = VerticalAlignment.Center
+                    VerticalAlignment = VerticalAlignment.Center,
+                    Child = new ContentControl { Content = content }
                 }
             };
             SetRowSpan(overlay, 99);

@@ -33,7 +33,8 @@ namespace ZenmeVan.Util.Ini
                 Clear();
             }
 
-            IniSection section = this[""];
+            // Lines before the first section header are not kept.
+            IniSection section = null;
             foreach (string line in File.ReadAllLines(path, Encoding.UTF8))
             {
                 string text = line.Trim();
@@ -41,7 +42,7 @@ namespace ZenmeVan.Util.Ini
                 {
                     section = this[text.Substring(1, text.Length - 2)];
                 }
-                else if (text.Contains("=") && !text.StartsWith(";"))
+                else if (section != null && text.Contains("=") && !text.StartsWith(";"))
                 {
                     int eq = text.IndexOf('=');
                     section[text.Substring(0, eq).Trim()] = text.Substring(eq + 1).Trim();
