@@ -28,7 +28,7 @@ namespace ObmeVio.Tests
             JObject session = await Global.restApi.AvailableChk("tester", "static", "", false);
             Assert.Equal("ALEADY_LOGGED_IN", session["result"].ToString());
             Assert.Equal("OBMEVIO@tester", session["username"].ToString());
-            await TestPortal.WaitFor(() => vpn.VPNUseTime != "00:00:00");
+            await TestPortal.WaitFor(() => vpn.VPNUseTime != "00:00:00" && vpn.VPNUploadTraffic != Global.HumanReadableTraffic(0));
 
             await TestPortal.LoggedIn("neighbor", "neighbor1234");
             Assert.Equal("ALEADY_USE_IP", (await Global.restApi.AvailableChk("neighbor", "static", "", false))["result"].ToString());

@@ -149,11 +149,12 @@ namespace ZenmeVan.VPNTool
                 return;
             }
             lastState = null;
+            // A failed redial is only logged, and the disconnect checker tries again.
             if (!connected && !isReconn && !IsVPNDisconnecting)
             {
-                Global.log.Information("OpenVPN exit code : " + (proc.HasExited ? proc.ExitCode.ToString() : "-"));
                 DisconnectVPNProcess("OpenVPN 연결에 실패했습니다.");
             }
+            isReconn = false;
         }
 
         public override async Task DisConn()

@@ -169,11 +169,12 @@ namespace ZenmeVan.VPNTool
             }
 
             IPv4InterfaceStatistics first = tunnel.GetIPv4Statistics();
+            long sent = first.BytesSent, received = first.BytesReceived;
             trafficChecker.Start(TimeSpan.FromSeconds(1), () =>
             {
                 IPv4InterfaceStatistics now = tunnel.GetIPv4Statistics();
-                VPNUploadTraffic = Global.HumanReadableTraffic(now.BytesSent - first.BytesSent);
-                VPNDownloadTraffic = Global.HumanReadableTraffic(now.BytesReceived - first.BytesReceived);
+                VPNUploadTraffic = Global.HumanReadableTraffic(now.BytesSent - sent);
+                VPNDownloadTraffic = Global.HumanReadableTraffic(now.BytesReceived - received);
             });
         }
 
