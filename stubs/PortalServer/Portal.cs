@@ -170,6 +170,11 @@ namespace PortalServer
             return DateTime.Parse((string)product["begin_date"]) <= DateTime.Today && DateTime.Today <= DateTime.Parse((string)product["end_date"]);
         }
 
+        private bool HasProxy(string userid)
+        {
+            return Products(userid).Any(p => (string)p["product_type"] == "proxy" && InDates(p));
+        }
+
         private JToken Product(string userid, string productType, string dynamicProductKey)
         {
             return Products(userid).FirstOrDefault(p => (string)p["product_type"] == productType && (string)p["dynamic_product_key"] == dynamicProductKey);
@@ -179,7 +184,7 @@ namespace PortalServer
         {
             if (productType == "proxy")
             {
-                return new JObject { ["result"] = Products(userid).Any(p => (string)p["product_type"] == "proxy" && InDates(p)) ? "OK" : "NO_PROXY_IP" };
+                return new JObject { ["result"] = HasProxy(userid) ? "OK" : "NO_PROXY_IP" };
             }
 
             JToken product = Product(userid, productType, dynamicProductKey);
@@ -334,7 +339,7 @@ namespace PortalServer
         private SproxyCmd ProxyLogin(string userid, out Session session)
         {
             session = null;
-            if (!Products(userid).Any(p => (string)p["product_type"] == "proxy" && InDates(p)))
+            if (!HasProxy(userid))
             {
                 return SproxyCmd.CLIENT_CMD_LOGIN_FAIL;
             }
