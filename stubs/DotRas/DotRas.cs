@@ -39,12 +39,7 @@ namespace DotRas
 
     public class RasDialException : RasException
     {
-        public int ErrorCode { get; }
-
-        public RasDialException(int errorCode, string message) : base(message)
-        {
-            ErrorCode = errorCode;
-        }
+        public RasDialException(string message) : base(message) { }
     }
 
     public class RasDevice
@@ -93,7 +88,7 @@ namespace DotRas
         }
     }
 
-    public class RasPhoneBook : IDisposable
+    public class RasPhoneBook
     {
         public string Path { get; private set; }
         public RasEntryCollection Entries { get; private set; }
@@ -124,8 +119,6 @@ namespace DotRas
             }
             throw new RasException("The phone book has no entry " + entryName);
         }
-
-        public void Dispose() { }
     }
 
     public class RasEntryCollection : System.Collections.ObjectModel.Collection<RasEntry>
@@ -202,7 +195,7 @@ namespace DotRas
                 else if (connect.IsFaulted)
                 {
                     OnStateChanged(RasConnectionState.Disconnected, 800, connect.Exception.GetBaseException().Message);
-                    result.Error = new RasDialException(800, connect.Exception.GetBaseException().Message);
+                    result.Error = new RasDialException(connect.Exception.GetBaseException().Message);
                 }
                 else
                 {
