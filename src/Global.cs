@@ -175,8 +175,10 @@ namespace ZenmeVan
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(path);
-                return rk == null ? "" : (string)rk.GetValue(key);
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(path))
+                {
+                    return rk == null ? "" : (string)rk.GetValue(key);
+                }
             }
             catch
             {
@@ -337,8 +339,10 @@ namespace ZenmeVan
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(path);
-                return rk == null ? "" : (string)rk.GetValue(key);
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(path))
+                {
+                    return rk == null ? "" : (string)rk.GetValue(key);
+                }
             }
             catch
             {
@@ -350,8 +354,10 @@ namespace ZenmeVan
         {
             try
             {
-                var regKey = Registry.LocalMachine.CreateSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree);
-                regKey.SetValue(key, val, RegistryValueKind.String);
+                using (var regKey = Registry.LocalMachine.CreateSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                {
+                    regKey.SetValue(key, val, RegistryValueKind.String);
+                }
             }
             catch (Exception e)
             {

@@ -2,7 +2,9 @@ extern alias portal;
 
 using DotRas;
 using Newtonsoft.Json.Linq;
+using Serilog;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 using ZenmeVan;
@@ -38,6 +40,25 @@ namespace ObmeVio.Tests
             RasConnection.GetActiveConnections().Single().HangUp();
             await TestPortal.WaitFor(() => Global.restApi.AvailableChk("tester", "static", "", false).Result["radacctid"]?.ToString() is string id && id != session["radacctid"].ToString());
             Assert.True(vpn.GetVpnStatus());
+
+            // Two calls while the first hangs up make one dial; each dial logs its start.
+            string redialled = Global.restApi.AvailableChk("tester", "static", "", false).Result["radacctid"].ToString();
+            int dials = 0;
+            Global.log = new LoggerConfiguration().Filter.ByExcluding(e => e.MessageTemplate.Text == "VPN을 연결중입니다." && Interlocked.Increment(ref dials) > 0).CreateLogger();
+            vpn.ReConn();
+            vpn.ReConn();
+            await TestPortal.WaitFor(() => Global.restApi.AvailableChk("tester", "static", "", false).Result["radacctid"]?.ToString() is string id && id != redialled);
+            Assert.Equal(1, dials);
+
+            // A redial whose entry cannot be made (no device for the method) leaves the checker
+            // free to dial again.
+            Thread before = RasVpn.conn_thread;
+            vpn.Method = "SSTP";
+            vpn.ReConn();
+            await TestPortal.WaitFor(() => RasVpn.conn_thread != before);
+            RasVpn.conn_thread.Join();
+            vpn.Method = "PPTP";
+            await TestPortal.WaitFor(() => vpn.GetVpnStatus());
 
             await vpn.DisConn();
             Assert.False(main.IsVPNConnected);

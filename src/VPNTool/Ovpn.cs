@@ -34,12 +34,12 @@ namespace ZenmeVan.VPNTool
         {
             if (isReconn)
                 return;
+            isReconn = true;
             IsVPNProcessing = true;
             VPNProcessingComment = "연결이 끊어졌습니다. 다시 연결합니다.";
             Global.log.Information(VPNProcessingComment);
 
             await Task.Run(() => ConnClear());
-            isReconn = true;
             Conn();
         }
 
@@ -84,6 +84,7 @@ namespace ZenmeVan.VPNTool
                 {
                     DisconnectVPNProcess(ex.Message);
                 }
+                isReconn = false;
             }
         }
 

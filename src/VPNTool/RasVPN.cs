@@ -196,10 +196,12 @@ namespace ZenmeVan.VPNTool
         /// </summary>
         public override async void ReConn()
         {
-            // While a reconnect dial is pending, further calls are ignored; DialCompleted clears
-            // the flag.
+            // While a reconnect is pending, from the hang-up on, further calls are ignored;
+            // DialCompleted, or a dial that could not be set up, clears the flag. Set before Conn
+            // so a timeout or error in the new dial does not run the full disconnect path.
             if (isReconn)
                 return;
+            isReconn = true;
             IsVPNProcessing = true;
             VPNProcessingComment = "연결이 끊어졌습니다. 다시 연결합니다.";
             Global.log.Information(VPNProcessingComment);
@@ -219,9 +221,6 @@ namespace ZenmeVan.VPNTool
                     }
                 });
             }
-            // Set before Conn so a timeout or error in the new dial does not run the full
-            // disconnect path.
-            isReconn = true;
             Conn();
         }
 
@@ -424,19 +423,38 @@ namespace ZenmeVan.VPNTool
                 catch (RasDialException x1)
                 {
                     Global.log.Information(x1.ToString());
+                    ConnFailed(x1.Message);
                 }
                 catch (RasException x2)
                 {
                     Global.log.Information(x2.ToString());
+                    ConnFailed(x2.Message);
                 }
                 catch (Exception x3)
                 {
                     Global.log.Information(x3.ToString());
+                    ConnFailed(x3.Message);
                 }
             })
             { IsBackground = true };
 
             conn_thread.Start();
+        }
+
+        /// <summary>
+        /// A dial that could not be set up ends as a failed dial does: outside a reconnect the
+        /// session ends, and a reconnect is left for the disconnect checker to try again.
+        /// </summary>
+        private void ConnFailed(string msg)
+        {
+            if (!isReconn)
+            {
+                Global.mainViewModel.IsVPNConnected = false;
+                IsVPNProcessing = false;
+
+                Global.vpn.DisconnectVPNProcess(msg);
+            }
+            isReconn = false;
         }
 
         /// <summary>

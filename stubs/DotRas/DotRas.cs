@@ -74,6 +74,8 @@ namespace DotRas
 
         public static RasEntry CreateVpnEntry(string name, string serverAddress, RasVpnStrategy strategy, RasDevice device, bool useRemoteDefaultGateway)
         {
+            if (device == null)
+                throw new ArgumentNullException(nameof(device));
             var entry = new RasEntry { Name = name, PhoneNumber = serverAddress, VpnStrategy = strategy, Device = device };
             entry.Options.RemoteDefaultGateway = useRemoteDefaultGateway;
             return entry;
