@@ -35,19 +35,20 @@ namespace ObmeVio.Tests
             await TestPortal.LoggedIn("neighbor", "neighbor1234");
             Assert.Equal("ALEADY_USE_IP", (await Global.restApi.AvailableChk("neighbor", "static", "", false))["result"].ToString());
             Global.mainViewModel = main;
+            string SessionId() => Global.restApi.AvailableChk("tester", "static", "", false).Result["radacctid"]?.ToString();
 
             // The drop is seen by the disconnect checker, which dials again: a new Svpn session.
             RasConnection.GetActiveConnections().Single().HangUp();
-            await TestPortal.WaitFor(() => Global.restApi.AvailableChk("tester", "static", "", false).Result["radacctid"]?.ToString() is string id && id != session["radacctid"].ToString());
+            await TestPortal.WaitFor(() => SessionId() is string id && id != session["radacctid"].ToString());
             Assert.True(vpn.GetVpnStatus());
 
             // Two calls while the first hangs up make one dial; each dial logs its start.
-            string redialled = Global.restApi.AvailableChk("tester", "static", "", false).Result["radacctid"].ToString();
+            string redialled = SessionId();
             int dials = 0;
             Global.log = new LoggerConfiguration().Filter.ByExcluding(e => e.MessageTemplate.Text == "VPN을 연결중입니다." && Interlocked.Increment(ref dials) > 0).CreateLogger();
             vpn.ReConn();
             vpn.ReConn();
-            await TestPortal.WaitFor(() => Global.restApi.AvailableChk("tester", "static", "", false).Result["radacctid"]?.ToString() is string id && id != redialled);
+            await TestPortal.WaitFor(() => SessionId() is string id && id != redialled);
             Assert.Equal(1, dials);
 
             // A redial whose entry cannot be made (no device for the method) leaves the checker
