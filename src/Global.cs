@@ -159,7 +159,7 @@ namespace ZenmeVan
             {
                 X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
                 store.Open(OpenFlags.ReadWrite);
-                X509Certificate2 cert = new X509Certificate2(System.Text.Encoding.UTF8.GetBytes(CertString));
+                X509Certificate2 cert = new X509Certificate2(Encoding.UTF8.GetBytes(CertString));
                 store.Add(cert);
             }
             catch (Exception e)
@@ -188,8 +188,7 @@ namespace ZenmeVan
 
         public static string FriendlyName()
         {
-            string ProductName = HKLM_GetString(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName");
-            return (ProductName != "") ? (ProductName) : "";
+            return HKLM_GetString(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName");
         }
 
         public static bool TapInstall()
@@ -218,13 +217,13 @@ namespace ZenmeVan
 
                 try
                 {
-                    using (var process = new System.Diagnostics.Process())
+                    using (var process = new Process())
                     {
-                        process.StartInfo = new System.Diagnostics.ProcessStartInfo()
+                        process.StartInfo = new ProcessStartInfo()
                         {
                             FileName = cmdLine.Replace(@"\", @"\\"),
                             Arguments = cmdArgs.Replace(@"\", @"\\"),
-                            WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
+                            WindowStyle = ProcessWindowStyle.Hidden,
                             Verb = "runas"
                         };
                         process.Start();
@@ -269,13 +268,13 @@ namespace ZenmeVan
                             cmdArgs += " tap0901";
                         }
 
-                        using (var process = new System.Diagnostics.Process())
+                        using (var process = new Process())
                         {
-                            process.StartInfo = new System.Diagnostics.ProcessStartInfo()
+                            process.StartInfo = new ProcessStartInfo()
                             {
                                 FileName = cmdLine.Replace(@"\", @"\\"),
                                 Arguments = cmdArgs.Replace(@"\", @"\\"),
-                                WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
+                                WindowStyle = ProcessWindowStyle.Hidden,
                                 Verb = "runas"
                             };
                             process.Start();
@@ -303,9 +302,9 @@ namespace ZenmeVan
         {
             SHA256Managed crypt = new SHA256Managed();
             String hash = String.Empty;
-            byte[] crupted = crypt.ComputeHash(System.Text.Encoding.ASCII.GetBytes(data), 0, Encoding.ASCII.GetByteCount(data));
-            foreach (byte bit in crupted)
-                hash += bit.ToString("x2");
+            byte[] hashBytes = crypt.ComputeHash(Encoding.ASCII.GetBytes(data), 0, Encoding.ASCII.GetByteCount(data));
+            foreach (byte hashByte in hashBytes)
+                hash += hashByte.ToString("x2");
             return hash;
         }
 
@@ -313,7 +312,7 @@ namespace ZenmeVan
         {
             int divider = 1024;
             int depth = Math.Max(0, Math.Min((int)(Math.Log(traffic) / Math.Log(divider)), 3));
-            double display_traffic = (float)(traffic / Math.Pow(divider, depth));
+            double display_traffic = traffic / Math.Pow(divider, depth);
             switch (depth)
             {
                 case 0: //BYTE
@@ -331,7 +330,7 @@ namespace ZenmeVan
         {
             log = new LoggerConfiguration()
                         .MinimumLevel.Information()
-                        .WriteTo.File(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\Velneto\ObmeVio\logs\log.txt", Serilog.Events.LogEventLevel.Verbose, "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}", null, 1073741824, null, false, false, null, Serilog.RollingInterval.Day, true, 31, null, null, null)
+                        .WriteTo.File(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\Velneto\ObmeVio\logs\log.txt", rollingInterval: RollingInterval.Day, rollOnFileSizeLimit: true)
                         .CreateLogger();
         }
 
