@@ -133,7 +133,7 @@ namespace ZenmeVan.VPNTool
                                 this.DisconnectChecker_Start();
                                 this.TrafficChecker_Start();
                                 this.UseTimeChecker_Start();
-                                SvpnClinetInit();
+                                SvpnClientInit();
                                 SvpnProcessStart();
                             }
                         }

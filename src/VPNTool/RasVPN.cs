@@ -12,7 +12,7 @@ namespace ZenmeVan.VPNTool
     public class RasVpn : VPN
     {
         /// <summary>
-        /// Only the shown code writes 0, 1 or 2 here; SetVpnStatus can store any value.
+        /// This class writes only 0, 1 or 2 here; SetVpnStatus can store any value.
         /// </summary>
         int status = 0; // 0:VPN 미연결, 1:VPN 연결중, 2:VPN 연결후
         string _password = "";
@@ -212,9 +212,9 @@ namespace ZenmeVan.VPNTool
             {
                 // Hangs up off the calling thread because HangUp blocks until RAS releases the
                 // connection.
-                await System.Threading.Tasks.Task.Run(() =>
+                await Task.Run(() =>
                 {
-                    DotRas.RasConnection activeConn = DotRas.RasConnection.GetActiveConnections().Where((c) => c.EntryName == EntryName).FirstOrDefault();
+                    RasConnection activeConn = RasConnection.GetActiveConnections().Where((c) => c.EntryName == EntryName).FirstOrDefault();
                     if (activeConn != null)
                     {
                         activeConn.HangUp();
@@ -232,7 +232,7 @@ namespace ZenmeVan.VPNTool
         {
             // Tears down any existing connection for this entry so the entry file can be rebuilt.
             ConnClear();
-            conn_thread = new System.Threading.Thread(() =>
+            conn_thread = new Thread(() =>
             {
                 VPNProcessingComment = "VPN을 연결중입니다.";
                 status = 1;
@@ -317,7 +317,7 @@ namespace ZenmeVan.VPNTool
 
                     rasDialer.EntryName = entry.Name;
                     rasDialer.PhoneBookPath = this.phoneBookPath;
-                    rasDialer.Credentials = new System.Net.NetworkCredential(ConnId, _password);
+                    rasDialer.Credentials = new NetworkCredential(ConnId, _password);
                     // Dial timeout in milliseconds (20 seconds), after which DialCompleted reports
                     // TimedOut.
                     rasDialer.Timeout = 20000;
@@ -372,7 +372,7 @@ namespace ZenmeVan.VPNTool
                                 }
                                 else
                                 {
-                                    msg = string.Format("Error");
+                                    msg = "Error";
                                 }
 
                                 Global.log.Information(msg);
@@ -409,7 +409,7 @@ namespace ZenmeVan.VPNTool
                                     this.DisconnectChecker_Start();
                                     this.TrafficChecker_Start();
                                     this.UseTimeChecker_Start();
-                                    SvpnClinetInit();
+                                    SvpnClientInit();
                                     SvpnProcessStart();
                                 }
                             }
@@ -420,20 +420,20 @@ namespace ZenmeVan.VPNTool
                     };
                     rasDialer.DialAsync();
                 }
-                catch (RasDialException x1)
+                catch (RasDialException ex)
                 {
-                    Global.log.Information(x1.ToString());
-                    ConnFailed(x1.Message);
+                    Global.log.Information(ex.ToString());
+                    ConnFailed(ex.Message);
                 }
-                catch (RasException x2)
+                catch (RasException ex)
                 {
-                    Global.log.Information(x2.ToString());
-                    ConnFailed(x2.Message);
+                    Global.log.Information(ex.ToString());
+                    ConnFailed(ex.Message);
                 }
-                catch (Exception x3)
+                catch (Exception ex)
                 {
-                    Global.log.Information(x3.ToString());
-                    ConnFailed(x3.Message);
+                    Global.log.Information(ex.ToString());
+                    ConnFailed(ex.Message);
                 }
             })
             { IsBackground = true };
@@ -481,16 +481,16 @@ namespace ZenmeVan.VPNTool
                 // successful connect.
                 if (rasDialer.IsBusy)
                 {
-                    await System.Threading.Tasks.Task.Run(() =>
+                    await Task.Run(() =>
                     {
                         rasDialer.DialAsyncCancel();
                     });
                 }
                 else
                 {
-                    await System.Threading.Tasks.Task.Run(() =>
+                    await Task.Run(() =>
                     {
-                        DotRas.RasConnection activeConn = DotRas.RasConnection.GetActiveConnections().Where((c) => c.EntryName == EntryName).FirstOrDefault();
+                        RasConnection activeConn = RasConnection.GetActiveConnections().Where((c) => c.EntryName == EntryName).FirstOrDefault();
                         if (activeConn != null)
                         {
                             activeConn.HangUp();
@@ -523,7 +523,7 @@ namespace ZenmeVan.VPNTool
         {
             DisconnectSvpnProcess();
 
-            DotRas.RasConnection activeConn = DotRas.RasConnection.GetActiveConnections().Where((c) => c.EntryName == EntryName).FirstOrDefault();
+            RasConnection activeConn = RasConnection.GetActiveConnections().Where((c) => c.EntryName == EntryName).FirstOrDefault();
             if (activeConn != null)
             {
                 activeConn.HangUp();
@@ -532,7 +532,7 @@ namespace ZenmeVan.VPNTool
 
         public override bool GetVpnStatus()
         {
-            DotRas.RasConnection activeConn = DotRas.RasConnection.GetActiveConnections().Where((c) => c.EntryName == EntryName).FirstOrDefault();
+            RasConnection activeConn = RasConnection.GetActiveConnections().Where((c) => c.EntryName == EntryName).FirstOrDefault();
             // Only the fully Connected state counts; an entry that is still dialling or
             // authenticating returns false.
             if (activeConn != null && activeConn.GetConnectionStatus().ConnectionState.Equals(RasConnectionState.Connected))
@@ -552,7 +552,7 @@ namespace ZenmeVan.VPNTool
         /// </summary>
         public override string GetTunnelIp()
         {
-            DotRas.RasConnection activeConn = DotRas.RasConnection.GetActiveConnections().Where((c) => c.EntryName == EntryName).FirstOrDefault();
+            RasConnection activeConn = RasConnection.GetActiveConnections().Where((c) => c.EntryName == EntryName).FirstOrDefault();
             if (activeConn != null)
             {
                 RasIPInfo ipAddresses = (RasIPInfo)activeConn.GetProjectionInfo(RasProjectionType.IP);

@@ -216,7 +216,7 @@ namespace ZenmeVan.VPNTool
 
         private TcpClient svpnClient;
 
-        public void SvpnClinetInit()
+        public void SvpnClientInit()
         {
             DisconnectSvpnProcess();
             svpnClient = new TcpClient();
