@@ -14,8 +14,8 @@ namespace ZenmeVan.ViewModel
         /// <summary>
         /// A null predicate means CanExecute always returns true.
         /// </summary>
-        public DelegateCommand(Action exectue)
-              : this(exectue, null)
+        public DelegateCommand(Action execute)
+              : this(execute, null)
         {
         }
 
