@@ -452,11 +452,11 @@ namespace ZenmeVan.ViewModel
                     // A missing "update" field counts as 0, so no notice is shown.
                     long update = rslt.TryGetValue("update", out jtoken) ? jtoken.ToObject<long>() : 0;
                    
-                    long value = Global.CONFIG["Entry"]["ProxyDynamicLastDownload"].ToInt();
+                    long last_download = Global.CONFIG["Entry"]["ProxyDynamicLastDownload"].ToInt();
 
                     // Notice only when the server's update stamp is newer than the last stored
                     // download value.
-                    if (update > value)
+                    if (update > last_download)
                     {
                         MainWindow._MainWindow.Dispatcher.Invoke(() =>
                         {
