@@ -1,7 +1,3 @@
-using ZenmeVan.Util;
-using ZenmeVan.ViewModel;
-using Newtonsoft.Json.Linq;
-
 namespace ZenmeVan.ViewModel
 {
     /// <summary>
