@@ -24,7 +24,7 @@ namespace ZenmeVan
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show(ex.Message);
+                MessageBox.Show(ex.Message);
                 Current.Shutdown();
             }
 
@@ -32,8 +32,8 @@ namespace ZenmeVan
             // already owns the mutex, and fails while another process holds it.
             if (!_mutex.WaitOne(0, false))
             {
-                System.Windows.MessageBox.Show("이미 실행중 입니다.\n화면 오른쪽 하단에 숨겨진 아이콘 표시를 확인해 주세요.", "ObmeVio");
-                System.Windows.Application.Current.Shutdown();
+                MessageBox.Show("이미 실행중 입니다.\n화면 오른쪽 하단에 숨겨진 아이콘 표시를 확인해 주세요.", "ObmeVio");
+                Current.Shutdown();
                 return;
             }
 

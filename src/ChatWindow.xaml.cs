@@ -47,7 +47,7 @@ namespace ZenmeVan
                     url = Global.CHAT_ACTION_URL;
                 }
 
-                string userDataFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + @"\ObmeVio";
+                string userDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\ObmeVio";
                 var webview2_env = await CoreWebView2Environment.CreateAsync(null, userDataFolder);
 
                 await webView.EnsureCoreWebView2Async(webview2_env);
