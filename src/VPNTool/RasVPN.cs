@@ -380,13 +380,7 @@ namespace ZenmeVan.VPNTool
                                 // the log and used as the disconnect reason.
                                 Global.restApi.sendErrorLog(string.Format("{0}", last_error_code), "");
 
-                                if (!isReconn)
-                                {
-                                    Global.mainViewModel.IsVPNConnected = false;
-                                    IsVPNProcessing = false;
-
-                                    Global.vpn.DisconnectVPNProcess(msg);
-                                }
+                                ConnFailed(msg);
                             }
                             else if (e.Connected)
                             {
@@ -420,16 +414,6 @@ namespace ZenmeVan.VPNTool
                     };
                     rasDialer.DialAsync();
                 }
-                catch (RasDialException ex)
-                {
-                    Global.log.Information(ex.ToString());
-                    ConnFailed(ex.Message);
-                }
-                catch (RasException ex)
-                {
-                    Global.log.Information(ex.ToString());
-                    ConnFailed(ex.Message);
-                }
                 catch (Exception ex)
                 {
                     Global.log.Information(ex.ToString());
@@ -442,8 +426,8 @@ namespace ZenmeVan.VPNTool
         }
 
         /// <summary>
-        /// A dial that could not be set up ends as a failed dial does: outside a reconnect the
-        /// session ends, and a reconnect is left for the disconnect checker to try again.
+        /// A failed dial, or one that could not be set up: outside a reconnect the session ends,
+        /// and a reconnect is left for the disconnect checker to try again.
         /// </summary>
         private void ConnFailed(string msg)
         {
